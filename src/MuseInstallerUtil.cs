@@ -81,7 +81,8 @@ namespace CustomAction
                 SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 
                 FileSystemAccessRule fsAccessRights = new System.Security.AccessControl.FileSystemAccessRule(sid, System.Security.AccessControl.FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, System.Security.AccessControl.PropagationFlags.None, System.Security.AccessControl.AccessControlType.Allow);
-                appDirSecurity.AddAccessRule(fsAccessRights);
+                FileSystemAccessRule readExecuteRights = new System.Security.AccessControl.FileSystemAccessRule(sid, System.Security.AccessControl.FileSystemRights.ReadAndExecute, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, System.Security.AccessControl.PropagationFlags.None, System.Security.AccessControl.AccessControlType.Allow);
+                appDirSecurity.AddAccessRule(readExecuteRights);
 
                 System.IO.Directory.SetAccessControl(appDir, appDirSecurity);
 
@@ -96,7 +97,7 @@ namespace CustomAction
 
 
                 System.Security.AccessControl.DirectorySecurity museOobeSecurity = System.IO.Directory.GetAccessControl(museOobeCall);
-                museOobeSecurity.AddAccessRule(fsAccessRights);
+                museOobeSecurity.AddAccessRule(readExecuteRights);
                 System.IO.Directory.SetAccessControl(museOobeCall, museOobeSecurity);
             }
         }
@@ -119,6 +120,7 @@ namespace CustomAction
             cmdProcess.StartInfo.Arguments = "\"" + applicationFile + "\"";
 
             cmdProcess.Start();
+            cmdProcess.Dispose();
         }
 
         [SecurityPermissionAttribute(SecurityAction.Demand)]

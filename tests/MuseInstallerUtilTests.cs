@@ -70,10 +70,10 @@ public class MuseInstallerUtilTests : IDisposable
         Assert.Equal(new[]
         {
             common + "\\SLCache D:(A;OICI;0x1301bf;;;WD)",
-            appDir + " D:(A;OICI;FA;;;WD)",
+            appDir + " D:(A;OICI;CCSWWPLORC;;;WD)",
             appDir + "AMT D:(A;OICI;FA;;;WD)",
             appDir + "AMT\\application.xml D:(A;OICI;FA;;;WD)",
-            appDir + "MuseOobeCall.exe D:(A;OICI;FA;;;WD)",
+            appDir + "MuseOobeCall.exe D:(A;OICI;CCSWWPLORC;;;WD)",
         }, lines);
         Assert.False(File.Exists(Path.Combine(common, "SLCache", "placeholder.txt")));
         Assert.True(File.Exists(Path.Combine(common, "SLCache", "other.txt")));
