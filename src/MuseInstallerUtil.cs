@@ -58,7 +58,7 @@ namespace CustomAction
 
                 System.IO.Directory.SetAccessControl(slcache, dSecurity);
 
-                System.IO.FileInfo theFile = new System.IO.FileInfo(placeholder.ToString());
+                System.IO.FileInfo theFile = new System.IO.FileInfo(placeholder);
                 try
                 {
                     theFile.Delete();
